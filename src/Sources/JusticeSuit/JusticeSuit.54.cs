@@ -1,0 +1,31 @@
+using System.IO.Compression;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using GameNetcodeStuff;
+using HarmonyLib;
+using ModelReplacement;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Rendering;
+
+namespace JusticeSuit
+{
+    public enum AttentionKind { Player, Enemy, Item }
+
+    public struct JusticePersonalitySignals
+    {
+        public bool Stunned;
+        public bool Seated;
+        public bool Music;
+        public bool Food;
+        public bool Toy;
+        public bool Book;
+        public bool InterestingScrap;
+        public bool FriendCritical;
+        public bool FriendVisible;
+        public bool Weapon;
+        public bool ShipPile;
+    }
+}

@@ -1,0 +1,38 @@
+using System;
+using System.IO.Compression;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using GameNetcodeStuff;
+using HarmonyLib;
+using ModelReplacement;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Serialization;
+using UnityEngine.InputSystem;
+
+namespace JusticeSuit
+{
+    [Serializable]
+    public struct JusticeReactionRecord
+    {
+        public ulong PlayerId;
+        public ulong Owner;
+        public float Talk;
+        public float Fear;
+        public float Enemy;
+        public uint Revision;
+        public bool FeetActive;
+    }
+
+    [Serializable]
+    public struct JusticeOutfitRecord
+    {
+        public ulong PlayerId;
+        public ulong Owner;
+        public byte Character;
+        public byte Mask;
+        public uint Revision;
+    }
+}
