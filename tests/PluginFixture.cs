@@ -24,6 +24,20 @@ public sealed class PluginFixture
         for (int frame = 0; frame < 1000 && Engine.RunningCoroutines > 0; frame++) Engine.RunFrame();
     }
 
+    // A new round: the old one and its players go, a StartOfRound with the vanilla suits starts.
+    public StartOfRound NewRound()
+    {
+        if (StartOfRound.Instance)
+        {
+            foreach (var player in StartOfRound.Instance.allPlayerScripts) if (player) UnityEngine.Object.Destroy(player.gameObject);
+            UnityEngine.Object.Destroy(StartOfRound.Instance.gameObject);
+            Engine.RunFrame();
+        }
+        var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+        Engine.RunFrame();
+        return round;
+    }
+
     sealed class Tee : StringWriter
     {
         readonly TextWriter a, b;

@@ -31,8 +31,9 @@ namespace UnityEngine
         public float weight0, weight1, weight2, weight3;
     }
 
-    public static class Shader
+    public sealed class Shader : Object
     {
+        public static Shader Find(string name) { return new Shader { name = name }; }
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         static readonly List<string> names = new List<string>();
         public static int PropertyToID(string name)
@@ -76,6 +77,7 @@ namespace UnityEngine
             name = source.name;
             foreach (var pair in source.properties) properties[pair.Key] = pair.Value;
         }
+        public Material(Shader shader) { name = shader ? shader.name : ""; }
         internal Material(string name) { this.name = name; }
 
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
