@@ -85,6 +85,7 @@ public class StartOfRound : NetworkBehaviour
         Array.Resize(ref allPlayerScripts, allPlayerScripts.Length + 1);
         allPlayerScripts[allPlayerScripts.Length - 1] = player;
         if (local) localPlayerController = player;
+        player.gameplayCamera.enabled = local;
         return player;
     }
 }
