@@ -43,6 +43,12 @@ public class WearingTests
             var shadow = body.replacementModelShadow;
             Assert.NotNull(shadow.GetComponent<JusticeShadowPose>());
             Assert.Null(shadow.GetComponent<JusticeFace>());
+            var hips = model.GetComponent<Animator>().GetBoneTransform(HumanBodyBones.Hips);
+            hips.localRotation = Quaternion.Euler(0, 30, 0);
+            model.GetComponentInChildren<SkinnedMeshRenderer>().SetBlendShapeWeight(3, 42f);
+            shadow.GetComponent<JusticeShadowPose>().Step();
+            Assert.Equal(hips.localRotation, shadow.GetComponentsInChildren<Transform>().First(t => t.name == "Hips").localRotation);
+            Assert.Equal(42f, shadow.GetComponentInChildren<SkinnedMeshRenderer>().GetBlendShapeWeight(3));
             var pose = body.replacementViewModel.GetComponent<JusticeViewModelPose>();
             Assert.StartsWith("ready=True", pose.BindingStatus);
         }
