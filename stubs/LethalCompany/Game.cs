@@ -123,27 +123,6 @@ public class QuickMenuManager : MonoBehaviour
     public bool isMenuOpen;
 }
 
-public class EnemyAI : NetworkBehaviour
-{
-    public bool isEnemyDead;
-    public PlayerControllerB targetPlayer;
-    public bool movingTowardsTargetPlayer;
-    public int currentBehaviourStateIndex;
-    public Transform eye;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void Start() { }
-}
-
-public class MaskedPlayerEnemy : EnemyAI
-{
-    public PlayerControllerB mimickingPlayer;
-    public SkinnedMeshRenderer rendererLOD0, rendererLOD1, rendererLOD2;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Start() { base.Start(); }
-}
-
 namespace Dissonance
 {
     public class VoicePlayerState
