@@ -36,7 +36,8 @@ namespace UnityEngine
             if (element != null) return !nested && Serializable(element, true);
             return type.IsPrimitive || type.IsEnum || type == typeof(string) || typeof(Object).IsAssignableFrom(type)
                 || type.IsValueType && type.Namespace == "UnityEngine"
-                || type.IsDefined(typeof(SerializableAttribute), false) && !type.IsAbstract && !type.IsGenericTypeDefinition;
+                || type.IsDefined(typeof(SerializableAttribute), false) && !type.IsAbstract && !type.IsGenericTypeDefinition
+                    && Nullable.GetUnderlyingType(type) == null;
         }
 
         static object New(Type type)
