@@ -252,6 +252,24 @@ namespace GameNetcodeStuff
             return player;
         }
 
+        // Stand-in entry for the game's grab (BeginGrabObject, GrabObjectClientRpc, SwitchToItemSlot): the item goes into the current
+        // slot if it is free, else the first free one, and into the hand; the item held before is pocketed. False with no free slot.
+        public bool GrabItem(GrabbableObject item)
+        {
+            int slot = currentItemSlot >= 0 && currentItemSlot < ItemSlots.Length && !ItemSlots[currentItemSlot]
+                ? currentItemSlot : Array.FindIndex(ItemSlots, s => !s);
+            if (slot < 0) return false;
+            if (currentlyHeldObjectServer) currentlyHeldObjectServer.isPocketed = true;
+            currentItemSlot = slot;
+            ItemSlots[slot] = item;
+            currentlyHeldObject = currentlyHeldObjectServer = item;
+            item.isHeld = true;
+            item.isPocketed = false;
+            item.playerHeldBy = this;
+            item.isInFactory = isInsideFactory;
+            return true;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DamagePlayer(int damageNumber)
         {
