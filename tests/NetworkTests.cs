@@ -162,8 +162,8 @@ public class NetworkTests : IDisposable
         }
     }
 
-    [Fact]
-    public void RecordsFromANonOwnerOfAWrongVersionOrTooShortAreIgnored()
+    // The plugin hosts a local wearer and a remote Cecilia of client 1; the test plays clients 1 and 2.
+    (Peer b, Peer c, JusticeReactionFace face, JusticeOutfitState outfit, JusticeSourceGearRotation gear) HostWithRemoteCecilia()
     {
         game.NewRound();
         Network(pluginHosts: true);
@@ -172,6 +172,13 @@ public class NetworkTests : IDisposable
         var remote = Spawn(1, false, "Cecilia Immergreen");
         Frames(30);
         var (face, outfit, gear) = Model(remote);
+        return (b, c, face, outfit, gear);
+    }
+
+    [Fact]
+    public void RecordsFromANonOwnerOfAWrongVersionOrTooShortAreIgnored()
+    {
+        var (b, c, face, outfit, gear) = HostWithRemoteCecilia();
         var before = face.Current;
         c.Got.Clear();
         b.SendAll(Records(0, 1));
@@ -195,13 +202,7 @@ public class NetworkTests : IDisposable
     [Fact]
     public void AClientsDisconnectRemovesItsRecords()
     {
-        game.NewRound();
-        Network(pluginHosts: true);
-        var (b, c) = (Join(), Join());
-        Spawn(0, true);
-        var remote = Spawn(1, false, "Cecilia Immergreen");
-        Frames(30);
-        var (face, _, gear) = Model(remote);
+        var (b, c, face, _, gear) = HostWithRemoteCecilia();
         var before = face.Current;
         b.SendAll(Records(1, 1));
         Frames(5);
