@@ -26,6 +26,8 @@ public class MaskedTests
         var masked = Plugin.Names.Select((name, i) =>
         {
             var wearer = WearingTests.Wear(name, out var wornBody);
+            wearer.transform.position += new Vector3(0, 0, .5f); // its hair and garments swing as it moves
+            Frames(2);
             return (wearer, wornBody, enemy: MaskedPlayerEnemy.Spawn(wearer, new Vector3(2 * i, 0, 0)));
         }).ToList();
         Frames(2);
@@ -34,6 +36,8 @@ public class MaskedTests
             var model = each.GetComponent<MaskedReplacementBase>().replacementModel;
             Assert.Equal(wornBody.replacementModel.name + " (Masked)", model.name);
             Assert.Same(wearer, model.GetComponent<MaskedModelFaceDriver>().SourcePlayer);
+            var motion = wornBody.replacementModel.GetComponent<JusticeSecondaryMotion>();
+            Assert.All(model.GetComponent<JusticeSecondaryMotion>().nodes.Zip(motion.nodes), n => Assert.True(Quaternion.Angle(n.First.restRotation, n.Second.restRotation) < .01f));
         }
         var (player, body, enemy) = masked[1];
         foreach (var (wearer, _, each) in masked.Where(m => m.enemy != enemy)) { Object.Destroy(wearer.gameObject); Object.Destroy(each.gameObject); }

@@ -93,6 +93,8 @@ public static class MaskedAppearanceCompatibility
                 return false;
             }
 
+            // The copy takes its rest pose from the source's bones: copy them at rest, not mid-swing.
+            body.replacementModel.GetComponent<JusticeSecondaryMotion>()?.PrepareForAvatarPose();
             replacement = global::UnityEngine.Object.Instantiate(body.replacementModel);
             replacement.name = body.replacementModel.name + " (Masked)";
             replacement.transform.localPosition = Vector3.zero;
