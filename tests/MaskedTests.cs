@@ -23,12 +23,15 @@ public class MaskedTests
         var target = WearingTests.Wear("Orange suit", out _);
         target.transform.position = new Vector3(-3, 0, 4);
         int errors = game.Log.ToString().Split("[Error").Length;
-        var masked = Plugin.Names.Select((name, i) =>
+        target.voicePlayerState = new Dissonance.VoicePlayerState { IsSpeaking = true, Amplitude = 0.05f }; // wearers turn toward it
+        var wearers = Plugin.Names.Select(name => (wearer: WearingTests.Wear(name, out var wornBody), wornBody)).ToList();
+        foreach (var (wearer, _) in wearers) wearer.voicePlayerState = new Dissonance.VoicePlayerState { IsSpeaking = true, Amplitude = 0.05f };
+        Frames(65);
+        var masked = wearers.Select((worn, i) =>
         {
-            var wearer = WearingTests.Wear(name, out var wornBody);
-            wearer.transform.position += new Vector3(0, 0, .5f); // its hair and garments swing as it moves
+            worn.wearer.transform.position += new Vector3(0, 0, .5f); // its hair and garments swing as it moves
             Frames(2);
-            return (wearer, wornBody, enemy: MaskedPlayerEnemy.Spawn(wearer, new Vector3(2 * i, 0, 0)));
+            return (worn.wearer, worn.wornBody, enemy: MaskedPlayerEnemy.Spawn(worn.wearer, new Vector3(2 * i, 0, 0)));
         }).ToList();
         Frames(2);
         foreach (var (wearer, wornBody, each) in masked)
@@ -38,6 +41,10 @@ public class MaskedTests
             Assert.Same(wearer, model.GetComponent<MaskedModelFaceDriver>().SourcePlayer);
             var motion = wornBody.replacementModel.GetComponent<JusticeSecondaryMotion>();
             Assert.All(model.GetComponent<JusticeSecondaryMotion>().nodes.Zip(motion.nodes), n => Assert.True(Quaternion.Angle(n.First.restRotation, n.Second.restRotation) < .01f));
+            var neck = Plugin.Models[((JusticeBody)wornBody).CharacterId].GetComponent<Animator>().GetBoneTransform(HumanBodyBones.Neck);
+            Assert.Equal(neck.localRotation, model.GetComponent<Animator>().GetBoneTransform(HumanBodyBones.Neck).localRotation);
+            var mouth = model.GetComponentsInChildren<SkinnedMeshRenderer>().First(r => !JusticeInkOutline.IsInk(r) && r.sharedMesh.GetBlendShapeIndex("blink") >= 0);
+            Assert.Equal(0f, mouth.GetBlendShapeWeight(mouth.sharedMesh.GetBlendShapeIndex("speech_open")));
         }
         var (player, body, enemy) = masked[1];
         foreach (var (wearer, _, each) in masked.Where(m => m.enemy != enemy)) { Object.Destroy(wearer.gameObject); Object.Destroy(each.gameObject); }

@@ -34,6 +34,11 @@ namespace JusticeSuit
             faces = GetComponentsInChildren<SkinnedMeshRenderer>(true)
                 .Where(r => r.sharedMesh && !JusticeInkOutline.IsInk(r) && r.sharedMesh.GetBlendShapeIndex("blink") >= 0).ToArray();
             blinks = faces.Select(r => r.sharedMesh.GetBlendShapeIndex("blink")).ToArray();
+            // The copy arrives with the source's mouth and expression, whose drivers it no longer has: start from a still face.
+            foreach (var face in faces)
+                for (int shape = 0; shape < face.sharedMesh.blendShapeCount; shape++)
+                    if (face.sharedMesh.GetBlendShapeName(shape).StartsWith("speech_") || face.sharedMesh.GetBlendShapeName(shape).StartsWith("expr_"))
+                        face.SetBlendShapeWeight(shape, 0);
             nextBlink = Time.time + Random.Range(2, 5);
         }
 
