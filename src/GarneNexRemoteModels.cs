@@ -4,10 +4,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
 using GameNetcodeStuff;
-using HarmonyLib;
 using ModelReplacement;
-using UnityEngine;
-using Object = UnityEngine.Object;
 
 static class GarneNexRemoteModels
 {

@@ -1,17 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Reflection;
-using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using GameNetcodeStuff;
 using HarmonyLib;
 using ModelReplacement;
-using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.Rendering;
 
 namespace JusticeSuit
 {

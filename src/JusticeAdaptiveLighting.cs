@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using GameNetcodeStuff;
 using HarmonyLib;
 using ModelReplacement;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace JusticeSuit

@@ -1,11 +1,5 @@
-using BepInEx;
-using HarmonyLib;
 using System.Linq;
-using System.Reflection.Emit;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using Unity.Netcode;
-using ModelReplacement;
 
 namespace JusticeSuit
 {

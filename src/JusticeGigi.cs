@@ -6,7 +6,6 @@ using BepInEx.Configuration;
 using GameNetcodeStuff;
 using HarmonyLib;
 using ModelReplacement;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace JusticeSuit

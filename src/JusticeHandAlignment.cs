@@ -1,5 +1,4 @@
 using System.Linq;
-using GameNetcodeStuff;
 using UnityEngine;
 
 namespace JusticeSuit

@@ -1,16 +1,4 @@
 using System;
-using System.IO.Compression;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using GameNetcodeStuff;
-using HarmonyLib;
-using ModelReplacement;
-using Unity.Netcode;
-using UnityEngine;
-using UnityEngine.Rendering;
-using UnityEngine.Serialization;
-using UnityEngine.InputSystem;
 
 namespace JusticeSuit
 {

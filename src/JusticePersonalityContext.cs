@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace JusticeSuit

@@ -1,15 +1,3 @@
-using System.IO.Compression;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using GameNetcodeStuff;
-using HarmonyLib;
-using ModelReplacement;
-using Unity.Netcode;
-using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.Rendering;
-
 namespace JusticeSuit
 {
     public enum AttentionKind { Player, Enemy, Item }

@@ -1,5 +1,3 @@
-using GameNetcodeStuff;
-using ModelReplacement;
 using System;
 using System.Collections.Generic;
 using System.Reflection;

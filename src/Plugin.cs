@@ -4,11 +4,8 @@ using HarmonyLib;
 using ModelReplacement;
 using System;
 using System.IO;
-using System.Reflection;
 using System.Collections.Generic;
-using System.Collections;
 using System.Linq;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace JusticeSuit

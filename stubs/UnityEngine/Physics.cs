@@ -1,5 +1,4 @@
 // Stand-in for Unity's physics queries (Unity can't be had here): rays against the scene's enabled box colliders.
-using System;
 using System.Linq;
 
 namespace UnityEngine

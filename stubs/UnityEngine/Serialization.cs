@@ -147,13 +147,3 @@ namespace UnityEngine
         public static void FromJsonOverwrite(string json, object target) { Serializer.FromJson(JToken.Parse(json), target.GetType(), target); }
     }
 }
-
-namespace UnityEngine.Serialization
-{
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public sealed class FormerlySerializedAsAttribute : Attribute
-    {
-        public FormerlySerializedAsAttribute(string oldName) { this.oldName = oldName; }
-        public string oldName { get; }
-    }
-}
