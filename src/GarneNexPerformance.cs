@@ -61,9 +61,9 @@ static class GarneNexConfigCleanup
 		if (config == null) return;
 		try
 		{
-			string config_path = config.ConfigFilePath;
-			if (!File.Exists(config_path)) return;
-			string text = File.ReadAllText(config_path);
+			string configPath = config.ConfigFilePath;
+			if (!File.Exists(configPath)) return;
+			string text = File.ReadAllText(configPath);
 			var output = new System.Text.StringBuilder();
 			bool skip = false, changed = false;
 			using (var reader = new StringReader(text)) for (string line; (line = reader.ReadLine()) != null; )
@@ -80,7 +80,7 @@ static class GarneNexConfigCleanup
 			foreach (var key in config.Keys) if (Obsolete(key.Section)) remove.Add(key);
 			if (!changed && remove.Count == 0) return;
 			foreach (var key in remove) config.Remove(key);
-			File.WriteAllText(config_path, output.ToString(), new System.Text.UTF8Encoding(false));
+			File.WriteAllText(configPath, output.ToString(), new System.Text.UTF8Encoding(false));
 			config.Reload();
 			log.LogInfo("Removed obsolete Performance/Benchmark options; suit optimizations run automatically.");
 		}
@@ -136,7 +136,7 @@ static class GarneNexPerformance
 		switch (body.GetType().Namespace) { case "PromeiaSuit": case "RemielleSuit": case "PromiseSuit": case "MythSuit": case "AdventSuit": case "LindSuit": case "NePoLaBoSuit": case "JusticeSuit": case "FlorenceSuit": return true; }
 		return false;
 	}
-	private static bool BudgetAt(Vector3 observer, GameObject model)
+	private static bool CrowdedAt(Vector3 observer, GameObject model)
 	{
 		const float cap = Near * Near;
 		float d = (observer - model.transform.position).sqrMagnitude;
@@ -158,8 +158,8 @@ static class GarneNexPerformance
 		if (!Initialized || BodyReplacementBase.allBodies == null) return false;
 		StartOfRound round = StartOfRound.Instance; PlayerControllerB local = round ? round.localPlayerController : null;
 		bool any = false;
-		if (local) { Vector3 eye = local.gameplayCamera ? local.gameplayCamera.transform.position : local.transform.position; if ((eye - model.transform.position).sqrMagnitude <= Near * Near) { any = true; if (!BudgetAt(eye, model)) return false; } }
-		for (int i = 0; i < observerCount; i++) if (LiveObserver(i) && (observers[i].transform.position - model.transform.position).sqrMagnitude <= Near * Near) { any = true; if (!BudgetAt(observers[i].transform.position, model)) return false; }
+		if (local) { Vector3 eye = local.gameplayCamera ? local.gameplayCamera.transform.position : local.transform.position; if ((eye - model.transform.position).sqrMagnitude <= Near * Near) { any = true; if (!CrowdedAt(eye, model)) return false; } }
+		for (int i = 0; i < observerCount; i++) if (LiveObserver(i) && (observers[i].transform.position - model.transform.position).sqrMagnitude <= Near * Near) { any = true; if (!CrowdedAt(observers[i].transform.position, model)) return false; }
 		return any;
 	}
 }
@@ -186,10 +186,10 @@ public sealed class GarneNexLod : MonoBehaviour
 		  this.nextCheck = Time.unscaledTime + 0.2f;
 		  float near = GarneNexPerformance.Near, far = Mathf.Max(near + 4f, GarneNexPerformance.Far);
 		  int next = SelectTier(GarneNexPerformance.DistanceSquared(transform.position), this.tier, near, far);
-		  bool touchedOutfit = next == 0 && Player && !Player.isPlayerDead && GarneNexPerformance.IsCrowded(gameObject);
-		  if (!touchedOutfit) this.crowdSince = -1f;
+		  bool crowdedNow = next == 0 && Player && !Player.isPlayerDead && GarneNexPerformance.IsCrowded(gameObject);
+		  if (!crowdedNow) this.crowdSince = -1f;
 		  else if (this.crowdSince < 0f) this.crowdSince = Time.unscaledTime;
-		  this.Crowded = touchedOutfit && Time.unscaledTime - this.crowdSince >= 0.5f;
+		  this.Crowded = crowdedNow && Time.unscaledTime - this.crowdSince >= 0.5f;
 		  this.tier = this.Crowded ? 1 : next;
 		}
 		return this.tier;
@@ -279,14 +279,14 @@ struct GarneNexFaceBudget
 	internal bool Begin(Component owner, ref float delta, out bool suspended)
 	{
 		if (!this.resolved) { this.lod = owner.GetComponent<GarneNexLod>(); this.resolved = true; }
-		int next = this.lod ? this.lod.CosmeticTier : 0;
-		suspended = next == 2 && this.tier != 2;
-		this.tier = next;
-		if (next == 2) return false;
+		int nextTier = this.lod ? this.lod.CosmeticTier : 0;
+		suspended = nextTier == 2 && this.tier != 2;
+		this.tier = nextTier;
+		if (nextTier == 2) return false;
 		float now = Time.time;
-		if (next == 1 && now + 0.0001f < this.next) return false;
+		if (nextTier == 1 && now + 0.0001f < this.next) return false;
 		if (this.last > 0f) delta = Mathf.Clamp(now - this.last, 0f, 0.1f);
-		this.last = now; this.next = now + (next == 1 ? 1f / 12f : 0f);
+		this.last = now; this.next = now + (nextTier == 1 ? 1f / 12f : 0f);
 		return true;
 	}
 }

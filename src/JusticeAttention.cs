@@ -113,8 +113,8 @@ namespace JusticeSuit
         public static bool InView(Vector3 origin, Vector3 forward, Vector3 point, float radius)
         {
             var delta = point - origin;
-            var distance = delta.sqrMagnitude;
-            if (distance < 0.0225f || distance > radius * radius) return false;
+            var sqrDistance = delta.sqrMagnitude;
+            if (sqrDistance < 0.0225f || sqrDistance > radius * radius) return false;
             var horizontal = Vector3.ProjectOnPlane(delta, Vector3.up);
             var aim = Vector3.ProjectOnPlane(forward, Vector3.up);
             return Vector3.Angle(horizontal, aim) <= 65f &&
@@ -135,9 +135,9 @@ namespace JusticeSuit
             if (count == hits.Length) return false;
             for (var i = 0; i < count; i++)
             {
-                var collider = hits[i].transform;
-                if (collider && !(observer && collider.IsChildOf(observer)) &&
-                    !(model && collider.IsChildOf(model)) && !(target && collider.IsChildOf(target)))
+                var hit = hits[i].transform;
+                if (hit && !(observer && hit.IsChildOf(observer)) &&
+                    !(model && hit.IsChildOf(model)) && !(target && hit.IsChildOf(target)))
                     return false;
             }
             return true;

@@ -84,16 +84,16 @@ namespace JusticeSuit
             if (previousFrame != frameToken)
             {
                 previousFrame = frameToken;
-                var target = yaw; var targetPitch = pitch;
+                var targetYaw = yaw; var targetPitch = pitch;
                 if (shouldAim)
                 {
                     var local = Quaternion.Inverse(frame) * direction.normalized;
-                    target = Mathf.Clamp(Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg, -MaximumYaw, MaximumYaw);
+                    targetYaw = Mathf.Clamp(Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg, -MaximumYaw, MaximumYaw);
                     targetPitch = Mathf.Clamp(Mathf.Atan2(local.y, Mathf.Sqrt(local.x * local.x + local.z * local.z)) * Mathf.Rad2Deg,
                         -MaximumDownPitch, MaximumUpPitch);
                 }
                 var blend = 1 - Mathf.Exp(-Mathf.Clamp(deltaTime, 0, .1f) * 10);
-                yaw = Mathf.Lerp(yaw, target, blend);
+                yaw = Mathf.Lerp(yaw, targetYaw, blend);
                 pitch = Mathf.Lerp(pitch, targetPitch, blend);
                 aimWeight = Mathf.Lerp(aimWeight, shouldAim ? 1 : 0, blend);
             }

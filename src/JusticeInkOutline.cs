@@ -25,11 +25,11 @@ namespace JusticeSuit
         {
             if (initialized) return;
             initialized = true;
-            foreach (var row in GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            foreach (var ink in GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
-                if (!IsInk(row) || !row.transform.parent) continue;
-                var source = row.transform.parent.GetComponent<SkinnedMeshRenderer>();
-                if (source) pairs.Add(new Pair { Source = source, Ink = row });
+                if (!IsInk(ink) || !ink.transform.parent) continue;
+                var source = ink.transform.parent.GetComponent<SkinnedMeshRenderer>();
+                if (source) pairs.Add(new Pair { Source = source, Ink = ink });
             }
         }
 
@@ -41,8 +41,8 @@ namespace JusticeSuit
                 if (!pair.Source || !pair.Ink) continue;
                 var source = pair.Source;
                 var ink = pair.Ink;
-                var enabled = source.enabled && source.shadowCastingMode != ShadowCastingMode.ShadowsOnly;
-                if (ink.enabled != enabled) ink.enabled = enabled;
+                var inkEnabled = source.enabled && source.shadowCastingMode != ShadowCastingMode.ShadowsOnly;
+                if (ink.enabled != inkEnabled) ink.enabled = inkEnabled;
                 var layer = source.gameObject.layer;
                 if (ink.gameObject.layer != layer) ink.gameObject.layer = layer;
 

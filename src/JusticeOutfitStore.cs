@@ -10,7 +10,7 @@ namespace JusticeSuit
         public bool TryGet(ulong player, byte character, out JusticeOutfitRecord record)
         {
             record = default;
-            return states.TryGetValue(player, out var player_states) && player_states.TryGetValue(character, out record);
+            return states.TryGetValue(player, out var playerStates) && playerStates.TryGetValue(character, out record);
         }
 
         public byte Mask(ulong player, string character, byte fallback = 0)
@@ -26,20 +26,20 @@ namespace JusticeSuit
                 (current.Revision > record.Revision ||
                  (current.Revision == record.Revision && current.Mask != record.Mask))) return false;
             record.Owner = owner;
-            if (!states.TryGetValue(record.PlayerId, out var player_states))
+            if (!states.TryGetValue(record.PlayerId, out var playerStates))
             {
-                player_states = new Dictionary<byte, JusticeOutfitRecord>();
-                states.Add(record.PlayerId, player_states);
+                playerStates = new Dictionary<byte, JusticeOutfitRecord>();
+                states.Add(record.PlayerId, playerStates);
             }
-            player_states[record.Character] = record;
+            playerStates[record.Character] = record;
             return true;
         }
 
         public JusticeOutfitRecord[] Snapshot()
         {
             var rows = new List<JusticeOutfitRecord>();
-            foreach (var player in states.Values)
-                foreach (var row in player.Values) rows.Add(row);
+            foreach (var playerStates in states.Values)
+                foreach (var row in playerStates.Values) rows.Add(row);
             rows.Sort((a, b) => a.PlayerId == b.PlayerId ? a.Character.CompareTo(b.Character) : a.PlayerId.CompareTo(b.PlayerId));
             return rows.ToArray();
         }

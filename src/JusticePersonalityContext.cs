@@ -15,7 +15,7 @@ namespace JusticeSuit
 
         private static readonly Dictionary<ulong, Entry> ledger = new Dictionary<ulong, Entry>();
         private static StartOfRound scene;
-        private static bool phase;
+        private static bool inShipPhase;
         private static bool seeded;
         private static GrabbableObject[] objects = new GrabbableObject[0];
         private static float nextObjects;
@@ -51,8 +51,8 @@ namespace JusticeSuit
             if (scene != StartOfRound.Instance) { scene = StartOfRound.Instance; ledger.Clear(); objects = new GrabbableObject[0]; nextObjects = 0f; seeded = false; }
             if (!scene) return;
             bool ship = scene.inShipPhase;
-            if (seeded && phase && !ship) foreach (Entry entry in ledger.Values) entry.Rule.Reset(entry.Player && entry.Player.isInHangarShipRoom);
-            phase = ship; seeded = true;
+            if (seeded && inShipPhase && !ship) foreach (Entry entry in ledger.Values) entry.Rule.Reset(entry.Player && entry.Player.isInHangarShipRoom);
+            inShipPhase = ship; seeded = true;
             foreach (Entry entry in ledger.Values) if (entry.Player && entry.Player.OwnerClientId == entry.Owner) entry.Rule.Observe(entry.Player.isInHangarShipRoom, now);
             if (now >= nextObjects) { nextObjects = now + 1f; objects = Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None); }
         }

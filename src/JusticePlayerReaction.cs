@@ -522,12 +522,12 @@ namespace JusticeSuit
             Suppress(entry.Corpse, preferred);
         }
 
-        private static void Suppress(JusticePlayerReaction model,
+        private static void Suppress(JusticePlayerReaction bridge,
             JusticePlayerReaction preferred)
         {
-            if (model && model != preferred && model.Emitter
-                && model.Emitter.target)
-                model.Emitter.target.enabled = false;
+            if (bridge && bridge != preferred && bridge.Emitter
+                && bridge.Emitter.target)
+                bridge.Emitter.target.enabled = false;
         }
 
         private static bool ActiveEmitter(JusticePlayerReaction bridge)

@@ -91,7 +91,7 @@ namespace JusticeSuit
                 customEmotes = type != null ? Player.GetComponent(type) : null;
             }
             if (customEmotes
-                && JusticeRuntimeMembers.TryRead(customEmotes, "isPerformingEmote", out bool crewPerforms) && crewPerforms)
+                && JusticeRuntimeMembers.TryRead(customEmotes, "isPerformingEmote", out bool isPerforming) && isPerforming)
                 return !JusticeRuntimeMembers.TryRead(JusticeRuntimeMembers.Read(customEmotes, "performingEmote"), "isPose", out bool isPose) || !isPose;
             if (!Player.performingEmote) return false;
             if (JusticeRuntimeMembers.TryRead(body, "danceNumber", out int dance) && dance == 1) return true;
@@ -134,10 +134,9 @@ namespace JusticeSuit
             context.HeartEyes = gigi != null && gigi.Heart;
             context.Dead = Player.isPlayerDead;
             context.Critical = Player.criticallyInjured || Player.health < 10;
-            string character = Character;
             JusticeExpression state = selection.Choose(context, now);
             JusticePersonalitySignals signals = Player.IsOwner && personality != null ? personality.Gather(now) : default;
-            Current = JusticePersonalityProfiles.Select(character, state, signals);
+            Current = JusticePersonalityProfiles.Select(Character, state, signals);
             if (!Player.IsOwner && JusticeExpressionNetwork.TryGet(Player, Character, out JusticeExpression remote) && !Player.isPlayerDead && remote != JusticeExpression.Dead)
                 Current = remote;
             if (Player.isPlayerDead) Current = JusticeExpression.Dead;

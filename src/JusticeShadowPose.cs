@@ -191,20 +191,20 @@ namespace JusticeSuit
             Vector3 Skin(int index)
             {
                 // Evaluate the skinned vertex at the current bone pose.
-                Vector3 Transform(int bone) {
+                Vector3 BonePoint(int bone) {
                     return (bones[bone].localToWorldMatrix * bind[bone])
                         .MultiplyPoint3x4(vertices[index]);
                 }
                 BoneWeight weight = weights[index];
-                return Transform(weight.boneIndex0) * weight.weight0
-                    + Transform(weight.boneIndex1) * weight.weight1
-                    + Transform(weight.boneIndex2) * weight.weight2
-                    + Transform(weight.boneIndex3) * weight.weight3;
+                return BonePoint(weight.boneIndex0) * weight.weight0
+                    + BonePoint(weight.boneIndex1) * weight.weight1
+                    + BonePoint(weight.boneIndex2) * weight.weight2
+                    + BonePoint(weight.boneIndex3) * weight.weight3;
             }
-            int Find(float z, float v)
+            int Find(float u, float v)
             {
                 foreach (int index in indices)
-                    if (Mathf.Abs(uv[index].x - z) < 0.0001f
+                    if (Mathf.Abs(uv[index].x - u) < 0.0001f
                         && Mathf.Abs(uv[index].y - v) < 0.0001f) return index;
                 throw new ArgumentException(
                     "Source flame is not the expected UV grid.");
@@ -548,13 +548,13 @@ namespace JusticeSuit
 
         private float DurationPressure(double duration)
         {
-            double span = Finite(talkingThresholdSeconds)
+            double threshold = Finite(talkingThresholdSeconds)
                 ? Math.Max(0d, talkingThresholdSeconds)
                 : 3d;
             double full = Finite(talkingFullPressureSeconds)
-                ? Math.Max(span + 0.001d, talkingFullPressureSeconds)
+                ? Math.Max(threshold + 0.001d, talkingFullPressureSeconds)
                 : 10d;
-            return Unit((float)((duration - span) / (full - span)));
+            return Unit((float)((duration - threshold) / (full - threshold)));
         }
 
         private void ApplyPhase()
@@ -613,9 +613,9 @@ namespace JusticeSuit
         {
             if (!sourceBone || sourceAxis.sqrMagnitude < 1e-8f
                 || !Finite(time) || !Finite(phaseSeconds)) return;
-            double speed = (time + phaseSeconds) * BaseSpeed;
-            if (!Finite(speed)) return;
-            phaseDegrees = Wrap(speed);
+            double angle = (time + phaseSeconds) * BaseSpeed;
+            if (!Finite(angle)) return;
+            phaseDegrees = Wrap(angle);
             ResetReaction(time);
             ApplyPhase();
         }
@@ -656,10 +656,10 @@ namespace JusticeSuit
             double previous = angularSpeed;
             // The target ramps linearly across the frame; speed eases toward it with the
             // rise or fall time constant, and the phase advances by the exact travel.
-            double rise = endTarget > previous
+            double ramp = endTarget > previous
                 ? (FearActive ? fearRampUpSeconds : rampUpSeconds)
                 : rampDownSeconds;
-            double constant = Finite(rise) ? Math.Max(0.01d, rise) : (FearActive ? 0.2d : 1d);
+            double constant = Finite(ramp) ? Math.Max(0.01d, ramp) : (FearActive ? 0.2d : 1d);
             double targetAcceleration = (endTarget - target) / elapsed;
             double decay = Math.Exp(-elapsed / constant);
             double speedDeviation = previous - target + targetAcceleration * constant;

@@ -213,14 +213,14 @@ public sealed class JusticeViewModelPose : MonoBehaviour
             {
                 continue;
             }
-            var targetFramePositions = Position(targetNeutral[targetMiddle]) - Position(targetNeutral[wrist]);
-            var targetAcrossPositions = Position(targetNeutral[targetIndex]) - Position(targetNeutral[targetLittle]);
-            var sourceFramePositions = Position(sourceNeutral[middleSource]) - Position(sourceNeutral[handSource]);
-            var sourceAcrossPositions = Position(sourceNeutral[indexSource]) - Position(sourceNeutral[littleSource]);
-            var forearmPositions = Position(targetNeutral[wrist]) - Position(targetNeutral[lower]);
-            if (!ValidFrame(targetFramePositions, targetAcrossPositions) ||
-                !ValidFrame(sourceFramePositions, sourceAcrossPositions) ||
-                !ValidFrame(forearmPositions, targetAcrossPositions))
+            var targetForward = Position(targetNeutral[targetMiddle]) - Position(targetNeutral[wrist]);
+            var targetAcross = Position(targetNeutral[targetIndex]) - Position(targetNeutral[targetLittle]);
+            var sourceForward = Position(sourceNeutral[middleSource]) - Position(sourceNeutral[handSource]);
+            var sourceAcross = Position(sourceNeutral[indexSource]) - Position(sourceNeutral[littleSource]);
+            var forearm = Position(targetNeutral[wrist]) - Position(targetNeutral[lower]);
+            if (!ValidFrame(targetForward, targetAcross) ||
+                !ValidFrame(sourceForward, sourceAcross) ||
+                !ValidFrame(forearm, targetAcross))
             {
                 continue;
             }
@@ -239,8 +239,8 @@ public sealed class JusticeViewModelPose : MonoBehaviour
                 SourceMiddle = middleSource,
                 SourceIndex = indexSource,
                 SourceLittle = littleSource,
-                TargetBindFrame = Frame(targetFramePositions, targetAcrossPositions),
-                SourceBindFrame = Frame(sourceFramePositions, sourceAcrossPositions),
+                TargetBindFrame = Frame(targetForward, targetAcross),
+                SourceBindFrame = Frame(sourceForward, sourceAcross),
             };
             palm.NativeFrame = Quaternion.Inverse(targetNeutral[wrist].rotation) * palm.TargetBindFrame;
 
@@ -248,12 +248,12 @@ public sealed class JusticeViewModelPose : MonoBehaviour
             // wrist-to-middle-finger frame, preserving its finger-root-blended
             // pronation and supination while remaining a real rest-pose delta.
             palm.LowerFrame = Quaternion.Inverse(targetNeutral[lower].rotation) *
-                Frame(forearmPositions, palm.TargetBindFrame * Vector3.right);
-            var upperPositions = Position(targetNeutral[lower]) - Position(targetNeutral[upper]);
-            var elbowAcrossTarget = Quaternion.FromToRotation(forearmPositions, upperPositions) *
-                (Frame(forearmPositions, palm.TargetBindFrame * Vector3.right) * Vector3.right);
+                Frame(forearm, palm.TargetBindFrame * Vector3.right);
+            var upperArm = Position(targetNeutral[lower]) - Position(targetNeutral[upper]);
+            var elbowAcrossTarget = Quaternion.FromToRotation(forearm, upperArm) *
+                (Frame(forearm, palm.TargetBindFrame * Vector3.right) * Vector3.right);
             palm.UpperFrame = Quaternion.Inverse(targetNeutral[upper].rotation) *
-                Frame(upperPositions, elbowAcrossTarget);
+                Frame(upperArm, elbowAcrossTarget);
             palms.Add(palm);
 
             for (var digit = 0; digit < 5; digit++)
@@ -353,13 +353,13 @@ public sealed class JusticeViewModelPose : MonoBehaviour
             var right = palm.CurrentFrame * Vector3.right;
             if (ValidFrame(forearm, right))
             {
-                var elbowPositions = palm.Lower.position - palm.Upper.position;
+                var upperArm = palm.Lower.position - palm.Upper.position;
                 var frame = Frame(forearm, right);
-                var elbowAcrossTarget = Quaternion.FromToRotation(forearm, elbowPositions) *
+                var elbowAcrossTarget = Quaternion.FromToRotation(forearm, upperArm) *
                     (frame * Vector3.right);
-                if (ValidFrame(elbowPositions, elbowAcrossTarget))
+                if (ValidFrame(upperArm, elbowAcrossTarget))
                 {
-                    palm.Upper.rotation = Frame(elbowPositions, elbowAcrossTarget) *
+                    palm.Upper.rotation = Frame(upperArm, elbowAcrossTarget) *
                         Quaternion.Inverse(palm.UpperFrame);
                 }
                 palm.Lower.rotation = frame * Quaternion.Inverse(palm.LowerFrame);

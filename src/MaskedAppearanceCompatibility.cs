@@ -15,17 +15,17 @@ public static class MaskedAppearanceCompatibility
     private static readonly FieldInfo ModelField = HostType == null ? null : AccessTools.Field(HostType, "replacementModel");
     private static readonly FieldInfo ActiveField = HostType == null ? null : AccessTools.Field(HostType, "IsActive");
     private static readonly PropertyInfo AvatarProperty = HostType == null ? null : AccessTools.Property(HostType, "avatar");
-    private static readonly MethodInfo Replace = HostType == null ? null : AccessTools.Method(HostType, "SetReplacement", new[] { typeof(PlayerControllerB) });
+    private static readonly MethodInfo SetReplacementMethod = HostType == null ? null : AccessTools.Method(HostType, "SetReplacement", new[] { typeof(PlayerControllerB) });
     private static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("Justice masked compatibility");
 
     public static void Install(Harmony harmony)
     {
-        if (Replace == null || ModelField == null || AvatarProperty == null)
+        if (SetReplacementMethod == null || ModelField == null || AvatarProperty == null)
         {
             Log.LogWarning("Masked API entry points unavailable; player replacements remain enabled.");
             return;
         }
-        harmony.Patch(Replace, new HarmonyMethod(typeof(MaskedAppearanceCompatibility), nameof(Assign)));
+        harmony.Patch(SetReplacementMethod, new HarmonyMethod(typeof(MaskedAppearanceCompatibility), nameof(Assign)));
         harmony.Patch(AccessTools.Method(typeof(MaskedPlayerEnemy), "Start"),
             postfix: new HarmonyMethod(typeof(MaskedAppearanceCompatibility), nameof(Spawned)));
     }
@@ -60,7 +60,7 @@ public static class MaskedAppearanceCompatibility
         }
         if (!(ModelField.GetValue(host) as GameObject))
         {
-            Replace.Invoke(host, new object[] { enemy.mimickingPlayer });
+            SetReplacementMethod.Invoke(host, new object[] { enemy.mimickingPlayer });
         }
     }
 

@@ -460,7 +460,7 @@ namespace JusticeSuit
             string templateJson = JsonUtility.ToJson(template);
 
             // Each suit gets a small solid-colour texture on a copy of the template material.
-            Color32[] rowColours =
+            Color32[] suitColours =
             {
                 new Color32(179, 46, 57, 255),   // Elizabeth
                 new Color32(238, 158, 75, 255),  // Gigi
@@ -473,7 +473,7 @@ namespace JusticeSuit
                 // fields added by MoreSuits while preserving all original settings.
                 var suit = JsonUtility.FromJson<UnlockableItem>(templateJson);
                 var colourIndex = Array.IndexOf(Plugin.Names, name);
-                Color texColor = rowColours[colourIndex];
+                Color texColor = suitColours[colourIndex];
                 var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                 tex.name = name + " suit texture";
                 tex.SetPixels(new[] { texColor, texColor, texColor, texColor });
@@ -487,10 +487,10 @@ namespace JusticeSuit
                 suit.placedPosition = Vector3.zero;
                 suit.placedRotation = Vector3.zero;
 
-                int existingSuit = suits.FindIndex(item => item != null && item.unlockableType == 753);
-                if (existingSuit >= 0)
+                int placeholderIndex = suits.FindIndex(item => item != null && item.unlockableType == 753);
+                if (placeholderIndex >= 0)
                 {
-                    suits[existingSuit] = suit;
+                    suits[placeholderIndex] = suit;
                 }
                 else
                 {
