@@ -16,11 +16,11 @@ namespace JusticeSuit
             JusticeExpressionRecord value, double now)
         {
             if (sender != actualOwner || value.Owner != actualOwner ||
-                value.Character >= 4 || (byte)value.Expression > 17 ||
+                value.Character >= 4 || value.Expression > JusticeExpression.ShipCelebrate ||
                 ((value.Expression == JusticeExpression.Stars ||
                 value.Expression == JusticeExpression.Hearts) && value.Character != 1) ||
                 (value.Character == 1 &&
-                (byte)value.Expression > (byte)JusticeExpression.Hearts) ||
+                value.Expression > JusticeExpression.Hearts) ||
                 !JusticeReactionStore.Valid(value.GazeWeight) ||
                 (value.GazeWeight>0f &&
                 (value.Expression != JusticeExpression.Hearts ||

@@ -8,7 +8,7 @@ namespace JusticeSuit
     {
         private readonly HashSet<int> discovered=new HashSet<int>();
         private double entry=-100d,starsUntil=-100d,nearStarted=-100d;
-        private int nearKey=-2147483648;
+        private int nearKey=int.MinValue;
         private bool seeded,inside,shipUsed;
         private float gaze;
 

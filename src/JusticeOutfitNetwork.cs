@@ -64,16 +64,16 @@ namespace JusticeSuit
             manager.CustomMessagingManager.RegisterNamedMessageHandler(Channel, Receive);
             manager.OnClientConnectedCallback += Connected;
             manager.OnClientDisconnectCallback += Disconnected;
-            if (!manager.IsServer) Send(SnapshotRequest, default, 0);
+            if (!manager.IsServer) Send(SnapshotRequest, default, NetworkManager.ServerClientId);
         }
 
-        private static void Connected(ulong client) { if (manager && manager.IsServer && client != 0) Snapshot(client); }
+        private static void Connected(ulong client) { if (manager && manager.IsServer && client != NetworkManager.ServerClientId) Snapshot(client); }
         private static void Disconnected(ulong client)
         {
             store.RemoveOwner(client);
             if (!manager || !manager.IsServer) return;
             foreach (ulong id in manager.ConnectedClientsIds)
-                if (id != 0 && id != client) Send(OwnerRemoved, new JusticeOutfitRecord { Owner = client }, id);
+                if (id != NetworkManager.ServerClientId && id != client) Send(OwnerRemoved, new JusticeOutfitRecord { Owner = client }, id);
         }
 
         private static PlayerControllerB Player(ulong id)
@@ -97,7 +97,7 @@ namespace JusticeSuit
             reader.ReadValueSafe(out uint revision);
             if (version != Version) return;
             if (kind == SnapshotRequest) { if (manager.IsServer && manager.ConnectedClients.ContainsKey(sender)) Snapshot(sender); return; }
-            if (kind == OwnerRemoved) { if (!manager.IsServer && sender == 0) store.RemoveOwner(owner); return; }
+            if (kind == OwnerRemoved) { if (!manager.IsServer && sender == NetworkManager.ServerClientId) store.RemoveOwner(owner); return; }
             if (kind != StateMessage || !JusticeOutfitProtocol.Valid(character, mask)) return;
             var record = new JusticeOutfitRecord { PlayerId = player, Owner = owner, Character = character, Mask = mask, Revision = revision };
             if (manager.IsServer) {
@@ -105,7 +105,7 @@ namespace JusticeSuit
                 if (!pawn || owner != pawn.OwnerClientId || !store.Accept(sender, pawn.OwnerClientId, record)) return;
                 Broadcast(record);
             } else {
-                if (sender != 0) return;
+                if (sender != NetworkManager.ServerClientId) return;
                 store.Accept(owner, owner, record);
             }
         }
@@ -120,7 +120,7 @@ namespace JusticeSuit
             writer.WriteValueSafe(ref record.Character); writer.WriteValueSafe(ref record.Mask); writer.WriteValueSafe(ref record.Revision);
             manager.CustomMessagingManager.SendNamedMessage(Channel, client, writer, NetworkDelivery.ReliableFragmentedSequenced);
         }
-        private static void Broadcast(JusticeOutfitRecord record) { foreach (ulong id in manager.ConnectedClientsIds) if (id != 0) Send(StateMessage, record, id); }
+        private static void Broadcast(JusticeOutfitRecord record) { foreach (ulong id in manager.ConnectedClientsIds) if (id != NetworkManager.ServerClientId) Send(StateMessage, record, id); }
         private static void Snapshot(ulong client) { foreach (var record in store.Snapshot()) Send(StateMessage, record, client); }
         public static void Publish(PlayerControllerB player, string character, byte mask, bool changed)
         {
@@ -133,7 +133,7 @@ namespace JusticeSuit
             var record = new JusticeOutfitRecord { PlayerId = player.playerClientId, Owner = player.OwnerClientId, Character = (byte)index, Mask = mask, Revision = revision };
             store.Accept(player.OwnerClientId, player.OwnerClientId, record);
             if (!manager) return;
-            if (manager.IsServer) Broadcast(record); else Send(StateMessage, record, 0);
+            if (manager.IsServer) Broadcast(record); else Send(StateMessage, record, NetworkManager.ServerClientId);
         }
         public static void Clear()
         {

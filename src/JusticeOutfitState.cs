@@ -223,7 +223,7 @@ namespace JusticeSuit
         private static void Add(string id, Dictionary<string, JusticeExpressionWeight[][]> result)
         {
             JusticeExpressionWeight[][] table = new JusticeExpressionWeight[9][];
-            for (int i = 0; i < table.Length; i++) table[i] = BuildWeights(id, (JusticeExpression)(9 + i));
+            for (int i = 0; i < table.Length; i++) table[i] = BuildWeights(id, (JusticeExpression)((int)JusticeExpression.Curious + i));
             result.Add(id, table);
         }
 
@@ -233,7 +233,7 @@ namespace JusticeSuit
                 return JusticeExpressionProfiles.Weights(state);
             JusticeExpressionWeight[][] table;
             if (!cached.TryGetValue(id ?? "", out table)) table = cached[""];
-            return table[(int)state - 9];
+            return table[state - JusticeExpression.Curious];
         }
 
         private static JusticeExpressionWeight[] BuildWeights(string id, JusticeExpression state)

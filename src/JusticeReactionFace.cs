@@ -215,15 +215,15 @@ namespace JusticeSuit
             manager.CustomMessagingManager.RegisterNamedMessageHandler(Channel, Receive);
             manager.OnClientConnectedCallback += Connected;
             manager.OnClientDisconnectCallback += Disconnected;
-            if (!manager.IsServer) Send(SnapshotRequest, default, 0);
+            if (!manager.IsServer) Send(SnapshotRequest, default, NetworkManager.ServerClientId);
         }
-        private static void Connected(ulong client) { if (manager && manager.IsServer && client != 0) Snapshot(client); }
+        private static void Connected(ulong client) { if (manager && manager.IsServer && client != NetworkManager.ServerClientId) Snapshot(client); }
         private static void Disconnected(ulong client)
         {
             store.RemoveOwner(client);
             JusticeGigiContext.RemoveOwner(client);
             if (manager && manager.IsServer) foreach (ulong recipient in manager.ConnectedClientsIds)
-                    if (recipient != 0 && recipient != client) Send(OwnerRemoved, new JusticeExpressionRecord { Owner = client }, recipient);
+                    if (recipient != NetworkManager.ServerClientId && recipient != client) Send(OwnerRemoved, new JusticeExpressionRecord { Owner = client }, recipient);
         }
         private static void Receive(ulong sender, FastBufferReader reader)
         {
@@ -234,7 +234,7 @@ namespace JusticeSuit
             reader.ReadValueSafe(out uint revision); reader.ReadValueSafe(out ulong gazePlayer); reader.ReadValueSafe(out float weight);
             if (v != Version) return;
             if (kind == SnapshotRequest) { if (manager.IsServer && manager.ConnectedClients.ContainsKey(sender)) Snapshot(sender); return; }
-            if (kind == OwnerRemoved) { if (!manager.IsServer && sender == 0) { store.RemoveOwner(owner); JusticeGigiContext.RemoveOwner(owner); } return; }
+            if (kind == OwnerRemoved) { if (!manager.IsServer && sender == NetworkManager.ServerClientId) { store.RemoveOwner(owner); JusticeGigiContext.RemoveOwner(owner); } return; }
             if (kind != State) return;
             JusticeExpressionRecord record = new JusticeExpressionRecord
             { PlayerId = player, Owner = owner, Character = character, Expression = (JusticeExpression)state, Revision = revision, GazePlayerId = gazePlayer, GazeWeight = weight };
@@ -245,7 +245,7 @@ namespace JusticeSuit
                 if (!store.Accept(sender, clientPlayer.OwnerClientId, record, Time.unscaledTime)) return;
                 Broadcast(record);
             }
-            else if (sender == 0 && store.Accept(owner, clientPlayer.OwnerClientId, record, Time.unscaledTime)) { }
+            else if (sender == NetworkManager.ServerClientId && store.Accept(owner, clientPlayer.OwnerClientId, record, Time.unscaledTime)) { }
         }
         private static void Send(byte kind, JusticeExpressionRecord record, ulong recipient)
         {
@@ -261,7 +261,7 @@ namespace JusticeSuit
             }
         }
         private static void Broadcast(JusticeExpressionRecord record)
-        { foreach (ulong client in manager.ConnectedClientsIds) if (client != 0) Send(State, record, client); }
+        { foreach (ulong client in manager.ConnectedClientsIds) if (client != NetworkManager.ServerClientId) Send(State, record, client); }
         private static void Snapshot(ulong client)
         { foreach (var record in store.Snapshot(Time.unscaledTime)) Send(State, record, client); }
         internal static bool TryGet(GameNetcodeStuff.PlayerControllerB player, string character, out JusticeExpression state)
@@ -293,7 +293,7 @@ namespace JusticeSuit
                 GazeWeight = gazeWeight
             };
             if (!store.Accept(player.OwnerClientId, player.OwnerClientId, record, Time.unscaledTime) || !manager) return;
-            if (manager.IsServer) Broadcast(record); else Send(State, record, 0);
+            if (manager.IsServer) Broadcast(record); else Send(State, record, NetworkManager.ServerClientId);
         }
         internal static void Clear()
         {
