@@ -285,9 +285,9 @@ namespace JusticeSuit
             var holder = grab && grab.isHeld ? grab.playerHeldBy : null;
             return context.Observe(
                 body.isInShip || body.parentedToShip,
-                (bool)holder,
+                holder,
                 Native(holder),
-                (bool)grab,
+                grab,
                 grab ? new JusticeLightingContext(
                     grab.isInFactory,
                     grab.isInShipRoom) : default);

@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace JusticeSuit
 {
-    // Requirement-specific client overlay. Client reactions derive from public replicated state.
+    // Client overlay. Client reactions derive from public replicated state.
     internal sealed class JusticeGigiContext
     {
         internal static ConfigEntry<bool> StarsEnabled, HeartsEnabled, LadderHearts, ChestGaze;

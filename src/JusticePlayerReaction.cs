@@ -167,8 +167,7 @@ namespace JusticeSuit
 
         private static void Snapshot(ulong client)
         {
-            var records = store.Snapshot();
-            foreach (JusticeReactionRecord record in records)
+            foreach (JusticeReactionRecord record in store.Snapshot())
                 Send(State, record, client);
         }
 

@@ -75,7 +75,7 @@ public void Initialize(){
     if(initialized&&initializedNodes==nodes&&initializedContacts==contacts)return;
     renderers=GetComponentsInChildren<SkinnedMeshRenderer>();
     float scale=Mathf.Max(0.01f,transform.lossyScale.y);
-    foreach(Node n in nodes)if(n.bone){if(!n.ready){n.restRotation=n.bone.localRotation;n.restPosition=n.bone.localPosition;n.anchorDirection=n.anchor?n.anchor.InverseTransformDirection(n.bone.TransformVector(n.tip)).normalized:Vector3.zero;}n.simulatedRotation=n.previousRotation=n.restRotation;n.simulatedAuthoredRest=n.previousAuthoredRest=EffectiveRest(n);Vector3 p=n.bone.TransformPoint(n.tip);n.previous=n.point=p;n.previousStart=n.bone.position;n.contactRadii=new float[contacts.Length];for(int c=0;c<contacts.Length;c++){Contact contact=contacts[c];if(!contact.a)continue;float combined=contact.radius+n.radius;float rest=Vector3.Distance(n.point,Closest(n.point,contact.a.position,contact.b?contact.b.position:contact.a.position))/scale;n.contactRadii[c]=n.collisionMode==1?Mathf.Min(combined,Mathf.Max(0,rest-.002f)):combined;}n.ready=true;}
+    foreach(Node n in nodes)if(n.bone){if(!n.ready){n.restRotation=n.bone.localRotation;n.restPosition=n.bone.localPosition;n.anchorDirection=n.anchor?n.anchor.InverseTransformDirection(n.bone.TransformVector(n.tip)).normalized:Vector3.zero;}n.simulatedRotation=n.previousRotation=n.restRotation;n.simulatedAuthoredRest=n.previousAuthoredRest=EffectiveRest(n);n.previous=n.point=n.bone.TransformPoint(n.tip);n.previousStart=n.bone.position;n.contactRadii=new float[contacts.Length];for(int c=0;c<contacts.Length;c++){Contact contact=contacts[c];if(!contact.a)continue;float combined=contact.radius+n.radius;float rest=Vector3.Distance(n.point,Closest(n.point,contact.a.position,contact.b?contact.b.position:contact.a.position))/scale;n.contactRadii[c]=n.collisionMode==1?Mathf.Min(combined,Mathf.Max(0,rest-.002f)):combined;}n.ready=true;}
 lastOrigin=transform.position;initializedNodes=nodes;initializedContacts=contacts;initialized=true;
 InitializeContactPoses();
 InitializeChains();RefreshEffectiveAnchors();
@@ -88,7 +88,7 @@ private void InitializeChains(){
  foreach(Node node in nodes){if(!NodeActive(node)||!node.ready||!node.bone||!node.anchor||node.maxChainAngle<=0||node.tip.sqrMagnitude<=1e-12f)continue;Transform root=node.bone;for(;root.parent&&root.parent!=node.anchor&&ready.TryGetValue(root.parent,out Node parent)&&parent.anchor==node.anchor;root=root.parent){}
   if(!members.TryGetValue(root,out List<Node> group)){group=new List<Node>();members.Add(root,group);order.Add(root);}group.Add(node);}
  chains=new ChainPose[order.Count];
- for(int i=0;i<chains.Length;i++){var group=members[order[i]];var nodes=group.ToArray();var chain=new ChainPose{nodes=nodes,rotations=new Quaternion[nodes.Length],coneCosines=new float[nodes.Length]};
+ for(int i=0;i<chains.Length;i++){var nodes=members[order[i]].ToArray();var chain=new ChainPose{nodes=nodes,rotations=new Quaternion[nodes.Length],coneCosines=new float[nodes.Length]};
      bool localHardAnchor=false;
      foreach(Node candidate in nodes)if(candidate.rotationSource){localHardAnchor=true;break;}
      for(int n=0;n<nodes.Length;n++){chain.coneCosines[n]=Mathf.Cos(Mathf.Max(0,nodes[n].maxChainAngle-.01f)*Mathf.Deg2Rad);nodes[n].usesEffectiveAnchor=localHardAnchor;}
@@ -107,7 +107,7 @@ private static void ApplyChain(ChainPose chain,float blend){for(int i=0;i<chain.
 private void ConstrainChains(bool simulation){if(chains==null)return;foreach(ChainPose chain in chains){if(ChainValid(chain))continue;for(int i=0;i<chain.nodes.Length;i++)chain.rotations[i]=chain.nodes[i].bone.localRotation;float low=0;float high=1;for(int pass=0;pass<12;pass++){float mid=(low+high)*.5f;ApplyChain(chain,mid);if(ChainValid(chain))low=mid;else high=mid;}ApplyChain(chain,low);LastChainPoseBlend=Mathf.Min(LastChainPoseBlend,low);if(!simulation)continue;foreach(Node node in chain.nodes){Vector3 point=node.bone.TransformPoint(node.tip);Vector3 movement=point-node.point;node.point=point;node.previous+=movement;node.previousStart=node.bone.position;node.simulatedRotation=node.bone.localRotation;}}}
 public void PrepareForAvatarPose(){Initialize();foreach(Node node in nodes)if(NodeActive(node)&&node.ready&&node.bone){node.bone.localRotation=node.restRotation;node.bone.localPosition=node.restPosition;}}
 private void RestoreEffectivePose(){foreach(Node node in nodes)if(NodeActive(node)&&node.ready&&node.bone){node.bone.localPosition=node.restPosition;node.bone.localRotation=EffectiveRest(node);}RefreshEffectiveAnchors();}
-public void ResetSimulation(){Initialize();RestoreEffectivePose();foreach(Node n in nodes)if(NodeActive(n)&&n.ready&&n.bone){Vector3 p=n.bone.TransformPoint(n.tip);n.previous=n.point=p;n.previousStart=n.bone.position;n.simulatedRotation=n.previousRotation=EffectiveRest(n);n.simulatedAuthoredRest=n.previousAuthoredRest=EffectiveRest(n);}accumulatedTime=0;lastOrigin=transform.position;}
+public void ResetSimulation(){Initialize();RestoreEffectivePose();foreach(Node n in nodes)if(NodeActive(n)&&n.ready&&n.bone){n.previous=n.point=n.bone.TransformPoint(n.tip);n.previousStart=n.bone.position;n.simulatedRotation=n.previousRotation=EffectiveRest(n);n.simulatedAuthoredRest=n.previousAuthoredRest=EffectiveRest(n);}accumulatedTime=0;lastOrigin=transform.position;}
 private bool suspended;
 private bool Visible(){
     if(ForceVisible)return true;
@@ -190,10 +190,10 @@ foreach(Node n in nodes){if(!NodeActive(n)||!n.ready||!n.bone)continue;n.previou
  if(n.anchor&&n.maxChainAngle>0){
     direction=n.anchor.TransformDirection(AnchorDirection(n));
     direction=Vector3.RotateTowards(direction.normalized*length,n.point-restStart,n.maxChainAngle*Mathf.Deg2Rad,0);
-    Vector3 chainPoint=direction.normalized*length;n.point=restStart+chainPoint;
+    n.point=restStart+direction.normalized*length;
  }
  Quaternion adjust=Quaternion.FromToRotation(restEnd-restStart,n.point-restStart);adjust=Quaternion.RotateTowards(Quaternion.identity,adjust,maxAngle);n.bone.rotation=adjust*n.bone.rotation;n.point=n.bone.TransformPoint(n.tip);if(hit)n.previous=n.point-Vector3.ProjectOnPlane(n.point-n.previous,normals.normalized)*.65f;
- if(!Finite(n.point)||!Finite(n.previous)){Vector3 fallback=restEnd;n.previous=n.point=fallback;n.bone.localRotation=EffectiveRest(n);}n.simulatedRotation=n.bone.localRotation;}
+ if(!Finite(n.point)||!Finite(n.previous)){n.previous=n.point=restEnd;n.bone.localRotation=EffectiveRest(n);}n.simulatedRotation=n.bone.localRotation;}
  ConstrainChains(true);
 }
 private static bool Finite(Vector3 p){return !float.IsNaN(p.x)&&!float.IsNaN(p.y)&&!float.IsNaN(p.z)&&!float.IsInfinity(p.x)&&!float.IsInfinity(p.y)&&!float.IsInfinity(p.z);}

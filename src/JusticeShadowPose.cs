@@ -21,8 +21,7 @@ namespace JusticeSuit
         public void Initialize(GameObject source)
         {
             // Share the source's lighting context and cache the outfit state and billboards.
-            JusticeAdaptiveLighting copyLighting = GetComponent<JusticeAdaptiveLighting>();
-            copyLighting?.InheritContext(source.GetComponent<JusticeAdaptiveLighting>());
+            GetComponent<JusticeAdaptiveLighting>()?.InheritContext(source.GetComponent<JusticeAdaptiveLighting>());
             sourceOutfit = source.GetComponent<JusticeOutfitState>();
             targetOutfit = GetComponent<JusticeOutfitState>();
             billboards = GetComponentsInChildren<JusticeSourceBillboard>(true);
