@@ -33,7 +33,7 @@ public static class MaskedAppearanceCompatibility
     private static bool Owns(PlayerControllerB player, out BodyReplacementBase body)
     {
         body = null;
-        return player && ModelReplacementAPI.GetPlayerModelReplacement(player, ref body) && body &&
+        return player && ModelReplacementAPI.GetPlayerModelReplacement(player, out body) && body &&
             body.GetType().Assembly == typeof(Plugin).Assembly;
     }
 
