@@ -127,7 +127,7 @@ namespace JusticeSuit
             TrackingEnabled = Plugin.HeadTracking.Value;
             var hasTarget = Player && TrackingEnabled && !Player.isPlayerDead && Player.isPlayerControlled;
             Initialize();
-            WorldAimFrame = Player ? Player.transform.rotation : (Quaternion?)null;
+            WorldAimFrame = Player ? Player.transform.rotation : null;
             var direction = (WorldAimFrame ?? transform.rotation) * Vector3.forward;
             var resolved = direction;
             HasAttentionTarget = hasTarget && ready && attention.Resolve(

@@ -176,7 +176,7 @@ namespace JusticeSuit
 
         public void RefreshFromStore(JusticeOutfitStore store)
         {
-            Refresh(store == null ? (Func<ulong, string, byte, byte>)null : store.Mask);
+            Refresh(store == null ? null : store.Mask);
         }
         private void Awake() { if (Application.isPlaying) Apply(alternateMask); }
         private void OnEnable() { if (!Application.isPlaying) Rebind(false); }
