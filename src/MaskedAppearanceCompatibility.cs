@@ -93,9 +93,8 @@ public static class MaskedAppearanceCompatibility
                 return false;
             }
 
-            // The copy takes its rest pose from the source's bones: copy them at rest, not mid-swing or turned by head tracking.
-            body.replacementModel.GetComponent<JusticeSecondaryMotion>()?.PrepareForAvatarPose();
-            body.replacementModel.GetComponent<JusticeHeadTracking>()?.PrepareForAvatarPose();
+            // The copy takes its rest pose from the source's bones: copy them at rest, as before each avatar update, not mid-swing or turned by head tracking.
+            JusticeTrackingPatch.Before(body.replacementModel);
             replacement = global::UnityEngine.Object.Instantiate(body.replacementModel);
             replacement.name = body.replacementModel.name + " (Masked)";
             replacement.transform.localPosition = Vector3.zero;

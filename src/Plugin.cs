@@ -381,7 +381,7 @@ namespace JusticeSuit
                     postfix: new HarmonyMethod(typeof(JusticeTrackingPatch), "After"));
             }
         }
-        static void Before(GameObject ___replacement)
+        internal static void Before(GameObject ___replacement)
         {
             if (!___replacement || !___replacement.name.StartsWith("Justice_", StringComparison.Ordinal)) return;
             var secondaryMotion = ___replacement.GetComponent<JusticeSecondaryMotion>();
