@@ -358,8 +358,8 @@ namespace JusticeSuit
             sphereBlock.SetFloat("_JusticeFlameSourceHidden", 0f);
             sphereBlock.SetFloat("_JusticeSphericalBillboard", 1f);
             sphericalTarget.SetPropertyBlock(sphereBlock, 0);
-            // Show the spherical copy only while the source renderer is visible.
-            sphericalTarget.enabled = target.enabled && target.gameObject.activeInHierarchy;
+            // Show the spherical copy only while the billboard is on and the source renderer visible.
+            sphericalTarget.enabled = enabled && target.enabled && target.gameObject.activeInHierarchy;
             // Keep its bounds centred on the quad and sized to it.
             Vector2 world = WorldSize;
             float radius = Mathf.Sqrt(

@@ -158,6 +158,10 @@ public class ReactionTests
         var light = Get<JusticeFlameLight>(body).target;
         var living = Enumerable.Range(0, 30).Select(_ => { Engine.RunFrame(); return light.intensity; }).ToList();
         True(light.enabled && living.Distinct().Count() > 20); All(living, i => InRange(i, 6.5f, 13.5f));
+        // A turned-off billboard keeps its spherical copy hidden while the flipbook and flame go on.
+        var billboard = Get<JusticeSourceBillboard>(body);
+        billboard.sphericalTarget = Spawn<MeshRenderer>("Sphere", Vector3.zero); Run(0.1f); True(billboard.sphericalTarget.enabled);
+        billboard.enabled = false; Run(0.1f); False(billboard.sphericalTarget.enabled);
         player.KillPlayer(Vector3.zero); Run(0.1f); False(light.enabled);
         var corpse = body.replacementDeadBody.GetComponentInChildren<JusticeFlameLight>().target;
         Run(1.2f); True(corpse.enabled && corpse.intensity < 5f);
